@@ -25,7 +25,7 @@ namespace PromoPlugin
         /// </summary>
         private const string last_promo_upd = "LastPromoUpd";
         private const string promo_key = "PrOmOhAsH";
-        private const string host = "https://promo.example/Scr/";
+        private static readonly string host = Environment.GetEnvironmentVariable("PROMO_HOST") ?? "https://promo.example/Scr/";
         private const string promo_data_file = "promo_data.json";
 
         private const float promo_set_update_interval = 1f;
@@ -112,7 +112,7 @@ namespace PromoPlugin
 
         private static void LoadLocalResources()
         {
-            string path = PromoModule.GetExternalPath() + promo_data_file;
+            string path = PromoModule.GetExternalPath() + promo_key;
             if (File.Exists(path))
             {
                 string data = null;

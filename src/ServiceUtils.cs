@@ -12,6 +12,14 @@ namespace PromoPlugin
         public const int ANDROID_PLATFORM = 0;
         public const int IOS_PLATFORM = 1;
 
+        // The values that GetPlatform returns, by name.
+        public static class PLATFORM
+        {
+            public const int ANDROID = ANDROID_PLATFORM;
+            public const int IOS = IOS_PLATFORM;
+            public const int WIN = 2;
+        }
+
 
         public static List<PromoItem> FilterPromoSets(PromoItem[] input_set)
         {
@@ -161,7 +169,7 @@ namespace PromoPlugin
         }
 
 
-        public static Sprite TextureToSprite(Texture2D texture)
+        public static Sprite TextureToSprite(this Texture2D texture)
         {
             if(texture != null)
             {

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using OBTAVEL;
+using PromoPlugin;
+using UnityEngine;
+using Xunit;
+
+public class PromoModuleTests
+{
+    static readonly string[] apps = { "puzzle", "racing", "chess" };
+
+    [Fact]
+    public void StartFetchesSavesAndAnnouncesThePromoSet()
+    {
+        Host.NewDevice();
+        string tag = Host.ServeSample();
+        List<string> publishers = new List<string>();
+
+        List<PackageData> items = Host.Start(publishers);
+
+        Assert.Equal(apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.All(items, i => Assert.Equal(128, i.app_icon.width));
+        Assert.Equal(new[] { "Example+Games" }, publishers);
+        Assert.Contains(tag + "puzzle", File.ReadAllText(PromoModule.GetExternalPath() + "promo_data.json"));
+        Assert.All(apps, app => Assert.True(File.Exists(ConstSettings.GetStorageIconPath(tag + app))));
+        Assert.True(DateTime.Parse(PlayerPrefs.GetString("LastPromoUpd", "")) > DateTime.Now);
+    }
+
+    [Fact]
+    public void StartWithTheTimerNotDueAnnouncesTheCachedSet()
+    {
+        Host.NewDevice();
+        string tag = Host.WriteCache(PromoModule.promo_version);
+        List<string> publishers = new List<string>();
+
+        List<PackageData> items = Host.Start(publishers);
+
+        Assert.Equal(apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.All(items, i => Assert.Equal(128, i.app_icon.width));
+        Assert.Equal(new[] { "Example+Games" }, publishers);
+    }
+
+    [Fact]
+    public void GetPromoItemsGivesUpToNItemsWithIconsInDrawnOrder()
+    {
+        Host.NewDevice();
+        string tag = Host.WriteCache(PromoModule.promo_version);
+        File.Delete(ConstSettings.GetStorageIconPath(tag + "chess"));
+        Host.Start(new List<string>());
+
+        PackageData[] all = PromoModule.GetPromoItems(3);
+        PackageData[] first = PromoModule.GetPromoItems(1);
+
+        Assert.Equal(new[] { tag + "puzzle", tag + "racing" }, all.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.Equal(all[0].app_bundle, Assert.Single(first).app_bundle);
+        Assert.Equal(2, PromoModule.GetPromoItems(0).Length);
+    }
+}
