@@ -88,7 +88,7 @@ namespace PromoPlugin
 
         private static void ClearLocalData()
         {
-            string path = PromoModule.GetExternalPath() + promo_key;
+            string path = PromoModule.GetExternalPath() + promo_data_file;
             if (File.Exists(path))
             {
                 try
@@ -112,7 +112,7 @@ namespace PromoPlugin
 
         private static void LoadLocalResources()
         {
-            string path = PromoModule.GetExternalPath() + promo_key;
+            string path = PromoModule.GetExternalPath() + promo_data_file;
             if (File.Exists(path))
             {
                 string data = null;

@@ -43,6 +43,19 @@ public class PromoModuleTests
     }
 
     [Fact]
+    public void AnOlderStoredVersionClearsTheCachedSetAndTheTimer()
+    {
+        Host.NewDevice();
+        string tag = Host.WriteCache(PromoModule.promo_version - 1);
+
+        List<PackageData> items = Host.Start(new List<string>());
+
+        Assert.DoesNotContain(items, i => i.app_bundle.StartsWith(tag));
+        Assert.DoesNotContain(tag, File.ReadAllText(PromoModule.GetExternalPath() + "promo_data.json"));
+        Assert.Equal(PromoModule.promo_version, PlayerPrefs.GetInt("PromoVersion", -1));
+    }
+
+    [Fact]
     public void GetPromoItemsGivesUpToNItemsWithIconsInDrawnOrder()
     {
         Host.NewDevice();
