@@ -29,6 +29,21 @@ public class PromoModuleTests
     }
 
     [Fact]
+    public void IconsNarrowerThan100PxAreNeitherSavedNorAnnounced()
+    {
+        Host.NewDevice();
+        string tag = Host.ServeSample();
+        string set_path = Path.Combine(Host.server_dir, "promo_set.json");
+        File.WriteAllText(set_path, File.ReadAllText(set_path).Replace("puzzle.png", "narrow.png"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "narrow.png"), Path.Combine(Host.server_dir, "narrow.png"), true);
+
+        List<PackageData> items = Host.Start(new List<string>());
+
+        Assert.Equal(new[] { tag + "chess", tag + "racing" }, items.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.False(File.Exists(ConstSettings.GetStorageIconPath(tag + "puzzle")));
+    }
+
+    [Fact]
     public void StartWithTheTimerNotDueAnnouncesTheCachedSet()
     {
         Host.NewDevice();
