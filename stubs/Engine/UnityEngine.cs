@@ -106,7 +106,6 @@ namespace UnityEngine
     {
         public GameObject gameObject;
 
-        public Transform transform { get { return gameObject.transform; } }
         public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
         public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
     }
@@ -199,7 +198,7 @@ namespace UnityEngine
 
         public static bool idle { get { return running.Count == 0; } }
 
-        public static double Seconds() { return clock.Elapsed.TotalSeconds; }
+        internal static double Seconds() { return clock.Elapsed.TotalSeconds; }
 
         // A started coroutine runs to its first yield at once.
         internal static Coroutine Start(IEnumerator routine)
@@ -304,7 +303,7 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, pivot = pivot };
         }
     }
 

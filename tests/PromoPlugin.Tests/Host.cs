@@ -37,6 +37,8 @@ static class Host
     {
         Application.persistentDataPath = Directory.CreateTempSubdirectory("promo-device").FullName;
         Application.platform = platform;
+        Application.identifier = "com.example.game";
+        AndroidJavaObject.installed_packages.Clear();
         ServiceUtils.OverridePlatform();
     }
 

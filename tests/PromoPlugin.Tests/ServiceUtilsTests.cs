@@ -24,17 +24,13 @@ public class ServiceUtilsTests
     {
         PromoItem[] set = new[] { "com.running", "com.zero", "com.installed", "com.kept" }
             .Select(b => new PromoItem { app_bundle = b, weight = b == "com.zero" ? 0 : 1 }).ToArray();
+        Host.NewDevice(RuntimePlatform.Android);
         Application.identifier = "com.running";
         AndroidJavaObject.installed_packages.Add("com.installed");
-
-        Host.NewDevice(RuntimePlatform.Android);
         Assert.Equal(new[] { "com.kept" }, ServiceUtils.FilterPromoSets(set).Select(i => i.app_bundle));
-        Host.NewDevice(RuntimePlatform.WindowsEditor);
+        Application.platform = RuntimePlatform.WindowsEditor;
         Assert.Equal(set, ServiceUtils.FilterPromoSets(set));
-        Host.NewDevice(RuntimePlatform.WindowsPlayer);
+        Application.platform = RuntimePlatform.WindowsPlayer;
         Assert.Empty(ServiceUtils.FilterPromoSets(set));
-
-        Application.identifier = "com.example.game";
-        AndroidJavaObject.installed_packages.Clear();
     }
 }
