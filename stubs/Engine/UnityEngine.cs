@@ -329,9 +329,10 @@ namespace UnityEngine
 
         private static Dictionary<string, string> Prefs()
         {
-            if (loaded_from != FilePath())
+            string file = FilePath();
+            if (loaded_from != file)
             {
-                loaded_from = FilePath();
+                loaded_from = file;
                 prefs = File.Exists(loaded_from) ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(loaded_from)) : new Dictionary<string, string>();
             }
             return prefs;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using OBTAVEL;
 using PromoPlugin;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,8 +12,7 @@ public class ButtonTests
     public void PromoButtonShowsTheItemAndOpensItsUtmLink()
     {
         Host.NewDevice(RuntimePlatform.Android);
-        Texture2D icon = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        icon.LoadImage(File.ReadAllBytes(Path.Combine(Host.sample_dir, "chess.png")));
+        Texture2DUtils.TryLoad(Path.Combine(Host.sample_dir, "chess.png"), out Texture2D icon, TextureFormat.RGBA32);
         PromoItem item = new PromoItem { app_bundle = "com.example.chess", app_alias = "chess.alias", app_name = "Chess Club" };
         GameObject button_object = new GameObject("PromoButton");
         Image image = button_object.AddComponent<Image>();

@@ -14,6 +14,7 @@ using Xunit;
 
 static class Host
 {
+    public static readonly string[] apps = { "puzzle", "racing", "chess" };
     public static readonly string sample_dir = Path.Combine(AppContext.BaseDirectory, "sample");
     public static string server_dir;
     public static string server;
@@ -62,7 +63,7 @@ static class Host
     {
         Directory.CreateDirectory(PromoModule.GetExternalPath());
         File.WriteAllText(PromoModule.GetExternalPath() + "promo_data.json", SampleSet(server + "missing-", out string tag));
-        foreach (string app in new[] { "puzzle", "racing", "chess" })
+        foreach (string app in apps)
         {
             File.Copy(Path.Combine(sample_dir, app + ".png"), ConstSettings.GetStorageIconPath(tag + app));
         }

@@ -9,8 +9,6 @@ using Xunit;
 
 public class PromoModuleTests
 {
-    static readonly string[] apps = { "puzzle", "racing", "chess" };
-
     [Fact]
     public void StartFetchesSavesAndAnnouncesThePromoSet()
     {
@@ -20,11 +18,11 @@ public class PromoModuleTests
 
         List<PackageData> items = Host.Start(publishers);
 
-        Assert.Equal(apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.Equal(Host.apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
         Assert.All(items, i => Assert.Equal(128, i.app_icon.width));
         Assert.Equal(new[] { "Example+Games" }, publishers);
         Assert.Contains(tag + "puzzle", File.ReadAllText(PromoModule.GetExternalPath() + "promo_data.json"));
-        Assert.All(apps, app => Assert.True(File.Exists(ConstSettings.GetStorageIconPath(tag + app))));
+        Assert.All(Host.apps, app => Assert.True(File.Exists(ConstSettings.GetStorageIconPath(tag + app))));
         Assert.True(DateTime.Parse(PlayerPrefs.GetString("LastPromoUpd", "")) > DateTime.Now);
     }
 
@@ -52,7 +50,7 @@ public class PromoModuleTests
 
         List<PackageData> items = Host.Start(publishers);
 
-        Assert.Equal(apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
+        Assert.Equal(Host.apps.Select(app => tag + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
         Assert.All(items, i => Assert.Equal(128, i.app_icon.width));
         Assert.Equal(new[] { "Example+Games" }, publishers);
     }
