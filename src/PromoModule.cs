@@ -335,19 +335,22 @@ namespace PromoPlugin
             if (debug) Debug.Log("PromoModule: ReceivePromoSet " + url);
             int attempts = 0;
 
-            using (WWW www = new WWW(url))
+            WWW www = null;
+            do
             {
-                do
+                if (attempts > 0)
                 {
-                    if (attempts > 0)
-                    {
-                        yield return new WaitForSeconds(5);
-                    }
-                    ++attempts;
-                    yield return www;
-                } while (!string.IsNullOrEmpty(www.error) && attempts < max_retry_efforts);
+                    www.Dispose();
+                    yield return new WaitForSeconds(5);
+                }
+                ++attempts;
+                // Each attempt sends a new request.
+                www = new WWW(url);
+                yield return www;
+            } while (!string.IsNullOrEmpty(www.error) && attempts < max_retry_efforts);
 
-            
+            using (www)
+            {
                 // On failure the timer is not advanced, so the next LoadPromoSet call requests
                 // again.
                 if (!string.IsNullOrEmpty(www.error))

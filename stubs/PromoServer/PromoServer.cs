@@ -47,8 +47,10 @@ public static class PromoServer
         if (path.EndsWith("getpromosetjson.php"))
         {
             string hash = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(query["bundle"] + query["platform"] + query["locale"] + promo_key)));
-            if (query["hash"] == hash) body = Encoding.UTF8.GetBytes(File.ReadAllText(Path.Combine(data_dir, "promo_set.json")).Replace("{host}", host));
-            else context.Response.StatusCode = 403;
+            string set = Path.Combine(data_dir, "promo_set.json");
+            if (query["hash"] != hash) context.Response.StatusCode = 403;
+            else if (File.Exists(set)) body = Encoding.UTF8.GetBytes(File.ReadAllText(set).Replace("{host}", host));
+            else context.Response.StatusCode = 404;
         }
         else if (File.Exists(path)) body = File.ReadAllBytes(path);
         else context.Response.StatusCode = 404;

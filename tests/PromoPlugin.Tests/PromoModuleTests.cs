@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using OBTAVEL;
 using PromoPlugin;
 using UnityEngine;
@@ -24,6 +25,18 @@ public class PromoModuleTests
         Assert.Contains(tag + "puzzle", File.ReadAllText(PromoModule.GetExternalPath() + "promo_data.json"));
         Assert.All(Host.apps, app => Assert.True(File.Exists(ConstSettings.GetStorageIconPath(tag + app))));
         Assert.True(DateTime.Parse(PlayerPrefs.GetString("LastPromoUpd", "")) > DateTime.Now);
+    }
+
+    [Fact]
+    public void AFailedFetchIsSentAgainAfterFiveSeconds()
+    {
+        Host.NewDevice();
+        File.Delete(Path.Combine(Host.server_dir, "promo_set.json"));
+        Task<string> served = Task.Delay(2000).ContinueWith(_ => Host.ServeSample());
+
+        List<PackageData> items = Host.Start(new List<string>());
+
+        Assert.Equal(Host.apps.Select(app => served.Result + app).OrderBy(b => b), items.Select(i => i.app_bundle).OrderBy(b => b));
     }
 
     [Fact]
