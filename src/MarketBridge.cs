@@ -4,7 +4,7 @@ namespace PromoPlugin
 {
     public static class MarketBridge
     {
-        private const string android_makret_app_url = "market://details?id=";
+        private const string android_market_app_url = "market://details?id=";
         private const string ios_market_app_url = "itms-apps://itunes.apple.com/app/";
         private const string wp_market_app_url = "ms-windows-store:navigate?appid=";
 
@@ -20,7 +20,7 @@ namespace PromoPlugin
             switch (ServiceUtils.GetPlatform())
             {
                 case ServiceUtils.PLATFORM.ANDROID:
-                    app_url = android_makret_app_url + app_alias;
+                    app_url = android_market_app_url + app_alias;
                     break;
 
                 case ServiceUtils.PLATFORM.IOS:

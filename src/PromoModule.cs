@@ -41,7 +41,7 @@ namespace PromoPlugin
         /// Bundles whose icon download was queued but not yet cached. A bundle whose download fails
         /// stays here, so EnqueDownloads will not queue it again in this session.
         /// </summary>
-        private static List<string> enqueued_budnles = new List<string>();
+        private static List<string> enqueued_bundles = new List<string>();
         private static List<PromoItem> promo_set = new List<PromoItem>();
         private static Dictionary<string, Texture2D> icons_cache = new Dictionary<string, Texture2D>();
 
@@ -253,9 +253,9 @@ namespace PromoPlugin
                     string bundle = promo_set[i].app_bundle;
                     // A bundle already queued is not requested again until its icon is cached and
                     // it leaves the list.
-                    if (!enqueued_budnles.Contains(bundle))
+                    if (!enqueued_bundles.Contains(bundle))
                     {
-                       enqueued_budnles.Add(bundle);
+                       enqueued_bundles.Add(bundle);
                        queue.Add(new PackageInfo(bundle, promo_set[i].icon_url));
                     }
                 }
@@ -455,7 +455,7 @@ namespace PromoPlugin
                 icons_cache.Add(bundle, icon);
 
                 // Remove succeeds only once, so each queued bundle is announced at most once.
-                if (enqueued_budnles.Remove(bundle))
+                if (enqueued_bundles.Remove(bundle))
                 {
                     AnnounceAvailableItem(bundle);
                 }
@@ -468,7 +468,7 @@ namespace PromoPlugin
             {
                 icons_cache.Add(bundle, icon);
 
-                if (enqueued_budnles.Remove(bundle))
+                if (enqueued_bundles.Remove(bundle))
                 {
                     AnnounceAvailableItem(bundle);
                 }
