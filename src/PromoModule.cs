@@ -20,10 +20,10 @@ namespace PromoPlugin
         public static event Action<string> OnAccAliasReceived;
 
         /// <summary>
-        /// Despite the name, this key holds the time of the next allowed fetch, written by
-        /// SetNextPromoUpdate.
+        /// The time of the next allowed fetch, written by SetNextPromoUpdate. The stored key keeps
+        /// its name, LastPromoUpd.
         /// </summary>
-        private const string last_promo_upd = "LastPromoUpd";
+        private const string next_promo_upd = "LastPromoUpd";
         private const string promo_key = "PrOmOhAsH";
         private static readonly string host = Environment.GetEnvironmentVariable("PROMO_HOST") ?? "https://promo.example/Scr/";
         private const string promo_data_file = "promo_data.json";
@@ -80,7 +80,7 @@ namespace PromoPlugin
 
                 // Resets the timer so the next LoadPromoSet fetches regardless of the earlier
                 // schedule.
-                PlayerPrefs.SetString(last_promo_upd, "");
+                PlayerPrefs.SetString(next_promo_upd, "");
                 PlayerPrefs.SetInt("PromoVersion", promo_version);
                 NextFrameCall.SavePrefs();
             }
@@ -172,7 +172,7 @@ namespace PromoPlugin
             // The default (now) makes a missing key due at once. An unparsable string leaves
             // DateTime.MinValue, which is also due. The value is written and read with the current
             // culture, so a culture change can make it unparsable.
-            DateTime.TryParse(PlayerPrefs.GetString(last_promo_upd, DateTime.Now.ToString()), out next_upd_time);
+            DateTime.TryParse(PlayerPrefs.GetString(next_promo_upd, DateTime.Now.ToString()), out next_upd_time);
             if (next_upd_time <= DateTime.Now || ignore_timer)
             {
                 CoroutineHandler.Start(ReceivePromoSet(bundle, platform));
@@ -317,7 +317,7 @@ namespace PromoPlugin
             // Next fetch = now + 1 day + 0 to 22 random hours, since Range excludes 23. Example: a
             // reply at 10:00 schedules the next fetch between 10:00 the next day and 08:00 two
             // days later.
-            PlayerPrefs.SetString(last_promo_upd, DateTime.Now.AddDays(1).AddHours(UnityEngine.Random.Range(0, 23)).ToString());
+            PlayerPrefs.SetString(next_promo_upd, DateTime.Now.AddDays(1).AddHours(UnityEngine.Random.Range(0, 23)).ToString());
             NextFrameCall.SavePrefs();
         }
 
