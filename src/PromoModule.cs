@@ -326,7 +326,7 @@ namespace PromoPlugin
         private static IEnumerator ReceivePromoSet(string b = "", int p = -1)
         {
             string bundle = b == "" ? ServiceUtils.GetAppBundle() : b;
-            string platform = p >= 0 ?  p.ToString() : ((int)ServiceUtils.GetPlatform()).ToString();
+            string platform = p >= 0 ?  p.ToString() : ServiceUtils.GetPlatform().ToString();
             string locale = Languages.GetLanguage().ToString();
 
             string hash = Utils.Md5Sum(bundle + platform + locale + promo_key);
