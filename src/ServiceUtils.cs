@@ -157,7 +157,7 @@ namespace PromoPlugin
             {
                 case ANDROID_PLATFORM: platform_name = "Android"; break;
                 case IOS_PLATFORM: platform_name = "IOS"; break;
-                case 2: platform_name = "WP"; break;
+                case PLATFORM.WIN: platform_name = "WP"; break;
             }
 
             return platform_name;
