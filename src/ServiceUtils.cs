@@ -66,15 +66,15 @@ namespace PromoPlugin
                                         continue;
                                     }
                             
-                                    AndroidJavaObject getLaunchIntentForPackage = null;
+                                    AndroidJavaObject launch_intent = null;
                                     bool is_installed = false;
                                     try
                                     {
-                                          getLaunchIntentForPackage = jo_packManager.Call<AndroidJavaObject>("getLaunchIntentForPackage", input_set[i].app_bundle);
+                                          launch_intent = jo_packManager.Call<AndroidJavaObject>("getLaunchIntentForPackage", input_set[i].app_bundle);
                                           // getLaunchIntentForPackage returns null for a package
                                           // without a launch intent, so such an app counts as not
                                           // installed and stays in the list.
-                                          is_installed = getLaunchIntentForPackage != null && getLaunchIntentForPackage.GetRawObject() != System.IntPtr.Zero; 
+                                          is_installed = launch_intent != null && launch_intent.GetRawObject() != System.IntPtr.Zero; 
                                     }
                                     catch (System.Exception ex)
                                     {
@@ -86,9 +86,9 @@ namespace PromoPlugin
                                     {
                                         // Disposed in finally so each pass releases its Java
                                         // reference, even after an exception.
-                                        if(getLaunchIntentForPackage != null)
+                                        if(launch_intent != null)
                                         {
-                                            getLaunchIntentForPackage.Dispose();
+                                            launch_intent.Dispose();
                                         }
                                     }
                                     if (!is_installed)
